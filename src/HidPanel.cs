@@ -416,6 +416,7 @@ namespace LanviLia
             if (texts.TryGetValue(key, out box))
             {
                 box.Text = value;
+                Changed();
                 return true;
             }
             ComboBox list;
