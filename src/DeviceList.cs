@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using LanviLia.Core;
 
@@ -109,59 +110,15 @@ namespace LanviLia
     }
 
     /// <summary>The page of a network model plugged in by its USB-C service port: how to connect
-    /// it instead, in MessagePanel's look with numbered steps.</summary>
+    /// it instead, as a MessagePanel with numbered steps.</summary>
     internal sealed class ServicePortPanel : Panel
     {
         public ServicePortPanel()
         {
             Dock = DockStyle.Fill;
-            BackColor = Color.White;
-            AutoScroll = true;
-
-            FlowLayoutPanel stack = new FlowLayoutPanel
-            {
-                FlowDirection = FlowDirection.TopDown, WrapContents = false,
-                AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                Location = new Point(Theme.S(36), Theme.S(32)), BackColor = Color.White
-            };
-            Label heading = Theme.Label(L.T("dev.usbconsole.title"), Theme.Title, Theme.Graphite);
-            heading.Margin = new Padding(0, 0, 0, Theme.S(10));
-            stack.Controls.Add(heading);
-            stack.Controls.Add(Paragraph(L.T("dev.usbconsole.text"), Theme.Text, 14));
-            for (int i = 1; i <= 3; i++)
-            {
-                Label number = new Label
-                {
-                    Text = i.ToString(), Font = Theme.Bold, ForeColor = Color.White, BackColor = Theme.Graphite,
-                    TextAlign = ContentAlignment.MiddleCenter, Size = new Size(Theme.S(22), Theme.S(22)),
-                    Margin = new Padding(0, 0, Theme.S(10), 0),
-                };
-                Label step = Theme.Label(L.T("dev.usbconsole.step" + i));
-                // Centres the text's line on the 22-pixel number.
-                step.Margin = new Padding(0, Theme.S(3), 0, 0);
-                FlowLayoutPanel row = new FlowLayoutPanel
-                {
-                    AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false,
-                    BackColor = Color.White, Margin = new Padding(Theme.S(2), 0, 0, Theme.S(8)),
-                };
-                row.Controls.Add(number);
-                row.Controls.Add(step);
-                stack.Controls.Add(row);
-            }
-            Label after = Paragraph(L.T("dev.usbconsole.after"), Theme.Text, 10);
-            after.Margin = new Padding(0, Theme.S(8), 0, Theme.S(10));
-            stack.Controls.Add(after);
-            stack.Controls.Add(Paragraph(L.T("dev.usbconsole.notseen"), Theme.Muted, 16));
-            Controls.Add(stack);
-        }
-
-        /// <summary>A paragraph wrapped at MessagePanel's width, with space below it.</summary>
-        private static Label Paragraph(string text, Color color, int below)
-        {
-            Label label = Theme.Label(text, Theme.Ui, color);
-            label.MaximumSize = new Size(Theme.S(560), 0);
-            label.Margin = new Padding(0, 0, 0, Theme.S(below));
-            return label;
+            string steps = string.Join("\n", new[] { 1, 2, 3 }.Select(i => i + ".  " + L.T("dev.usbconsole.step" + i)));
+            Controls.Add(new MessagePanel(L.T("dev.usbconsole.title"), L.T("dev.usbconsole.text") + "\n\n" + steps
+                + "\n\n" + L.T("dev.usbconsole.after") + "\n\n" + L.T("dev.usbconsole.notseen")));
         }
     }
 }
