@@ -326,9 +326,10 @@ internal sealed class IpDialog : Form
             }
         }
 
-        // A device without a password gets a fixed string instead of the hidden box's text.
-        string pass = device.PasswordSet ? password.Text : "fpass";
-        if (device.PasswordSet && pass.Length == 0)
+        // A device without a password gets a fixed string instead of the hidden box's text, until
+        // it refuses that string and the box is shown.
+        string pass = device.PasswordSet || password.Visible ? password.Text : "fpass";
+        if (pass.Length == 0)
         {
             Say(L.T("ip.err.nopassword"), Theme.Red);
             password.Focus();

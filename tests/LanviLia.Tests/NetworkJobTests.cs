@@ -120,9 +120,10 @@ namespace LanviLia.Tests
                 "taken 192.168.3.77\n"
                 + "net eth SN5301 mac=02A1D0005301 ip=192.168.3.170/24 gw=192.168.3.1 dns=192.168.3.1 set=1\n"
                 + "net rs232 SN5302 mac=02A1D0005302 ip=192.168.3.171/24 gw=192.168.3.1 set=1 pw=Own-5302\n"
-                + "net eth SN5303 mac=02A1D0005303 ip=192.168.3.172/24 set=0\n"))
+                + "net eth SN5303 mac=02A1D0005303 ip=192.168.3.172/24 set=0\n"
+                + "net eth SN5304 mac=02A1D0005304 ip=192.168.3.173/24 set=1\n"))
             {
-                DeviceStandIn.NetDevice free = devices.Net[0], own = devices.Net[1], shut = devices.Net[2];
+                DeviceStandIn.NetDevice free = devices.Net[0], own = devices.Net[1], shut = devices.Net[2], since = devices.Net[3];
                 // The dialog as the user drives it: typed, checked, sent, confirmed.
                 Lab.Run("--sim", "--sim-hid", "52301", "--ip-dialog", "SN5301", "--ip-set", "192.168.3.131",
                     "--shot", "/tmp/lanvilia-t1-ip.png", "--shot-delay", "9000");
@@ -131,7 +132,18 @@ namespace LanviLia.Tests
 
                 SetIpOutcome[] outcomes = Lab.WithProgram(new[] { "--sim", "--sim-hid", "52301" }, async (form, services) =>
                 {
-                    await Lab.Until(() => services.Registry.Snapshot().Count(d => d.OnNetwork) == 3);
+                    await Lab.Until(() => services.Registry.Snapshot().Count(d => d.OnNetwork) == 4);
+                    // Listed with its initial password, given its own since: refused, then sent as typed.
+                    since.Password = "Own-5304";
+                    using (IpDialog dialog = new IpDialog(services, services.Registry.Find("SN5304")))
+                    {
+                        dialog.Show(form);
+                        dialog.TypeAndApply("192.168.3.132");
+                        await Lab.Until(() => Lab.Get<Label>(dialog, "note").Text == L.T("ip.res.auth"), 20000);
+                        Lab.Get<TextBox>(dialog, "password").Text = "Own-5304";
+                        dialog.TypeAndApply("192.168.3.132");
+                        await Lab.Until(() => dialog.Outcome != null, 20000);
+                    }
                     NetSettings elsewhere = new NetSettings { Ip = Ip("192.168.3.181"), Mask = 0xFFFFFF00u };
                     return new[]
                     {
@@ -145,6 +157,7 @@ namespace LanviLia.Tests
                 Assert.True(free.Dhcp);
                 Assert.Equal(Ip("192.168.3.171"), own.Ip);
                 Assert.Equal(Ip("192.168.3.172"), shut.Ip);
+                Assert.Equal(Ip("192.168.3.132"), since.Ip);
             }
         }
 
