@@ -193,7 +193,8 @@ namespace LanviLia
             loading = true;
             table.SuspendLayout();
             // Rebuilds everything from scratch, so stale keys from an earlier read cannot survive
-            // in the lookups.
+            // in the lookups. The old controls are disposed, which also takes them out of the table.
+            foreach (Control old in table.Controls.Cast<Control>().ToList()) old.Dispose();
             table.Controls.Clear();
             table.RowStyles.Clear();
             boxes.Clear();

@@ -34,6 +34,7 @@ namespace LanviLia
         private readonly TabStrip tabs = new TabStrip { Dock = DockStyle.Top, Visible = false };
         private readonly Panel pages;
         private readonly ContextMenuStrip deviceMenu;
+        private ContextMenuStrip moreMenu;
         private readonly Timer scanGlow;
         private bool refreshQueued;
         private string notice = "";
@@ -63,7 +64,13 @@ namespace LanviLia
             scan.Click += (s, e) => ScanNow();
             more = HeadButton("⋯");
             more.Font = Theme.Title;
-            more.Click += (s, e) => MoreMenu().Show(more, new Point(0, more.Height));
+            more.Click += (s, e) =>
+            {
+                // The menu is made anew each time. The one before is closed by now, so it goes.
+                moreMenu?.Dispose();
+                moreMenu = MoreMenu();
+                moreMenu.Show(more, new Point(0, more.Height));
+            };
             head.Resize += (s, e) => PlaceHeadButtons(head);
             head.Controls.Add(scan);
             head.Controls.Add(more);
@@ -498,6 +505,7 @@ namespace LanviLia
                 i = end;
             }
             g.Clip = clip;
+            clip.Dispose();
         }
     }
 }

@@ -348,7 +348,15 @@ namespace LanviLia.Core
         {
             var client = new System.Net.Sockets.TcpClient { NoDelay = true,
                 ReceiveTimeout = 5000, SendTimeout = 5000 };
-            client.Connect("127.0.0.1", port);
+            try
+            {
+                client.Connect("127.0.0.1", port);
+            }
+            catch
+            {
+                client.Dispose();
+                throw;
+            }
             return client;
         }
 
