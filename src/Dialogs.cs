@@ -328,7 +328,7 @@ internal sealed class IpDialog : Form
 
         // A device without a password gets a fixed string instead of the hidden box's text, until
         // it refuses that string and the box is shown.
-        string pass = device.PasswordSet || password.Visible ? password.Text : "fpass";
+        string pass = device.PasswordSet || password.Visible ? password.Text : Proto.DefaultPassword;
         if (pass.Length == 0)
         {
             Say(L.T("ip.err.nopassword"), Theme.Red);

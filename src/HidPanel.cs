@@ -229,7 +229,7 @@ namespace LanviLia
 
                 // The "your own text" boxes belong to the end choice.
                 if (s.Key == "TERM")
-                    foreach (HidSetting own in free.Where(t => t.Key == "HDR" || t.Key == "TRM").ToList())
+                    foreach (HidSetting own in free.Where(t => t.Key == HidTexts.Header || t.Key == HidTexts.Terminator).ToList())
                     {
                         customRows.AddRange(AddText(own));
                         free.Remove(own);
@@ -250,9 +250,9 @@ namespace LanviLia
         {
             switch (key)
             {
-                case "HDR": return L.T("hid.hdr.hint");
-                case "TRM": return L.T("hid.trm.hint");
-                case "IGN": return L.T("hid.ign.hint");
+                case HidTexts.Header: return L.T("hid.hdr.hint");
+                case HidTexts.Terminator: return L.T("hid.trm.hint");
+                case HidTexts.Ignore: return L.T("hid.ign.hint");
                 default: return "";
             }
         }
@@ -271,8 +271,7 @@ namespace LanviLia
                 Margin = new Padding(0, Theme.S(3), 0, Theme.S(3)),
                 BackColor = System.Drawing.Color.White,
             };
-            // The 48 here is the same length that the "too long" message quotes in MarkTexts.
-            TokenField box = new TokenField(Theme.S(260), 48)
+            TokenField box = new TokenField(Theme.S(260), HidTexts.MaxChars)
             {
                 Text = s.Value,
                 Title = L.Setting(s.Key),
@@ -307,7 +306,7 @@ namespace LanviLia
                 ComboBox term;
                 return boxes.TryGetValue("TERM", out term)
                     && term.SelectedItem != null
-                    && ((Choice)term.SelectedItem).Value == "CUSTOM";
+                    && ((Choice)term.SelectedItem).Value == HidTexts.CustomEnd;
             }
         }
 
@@ -350,7 +349,7 @@ namespace LanviLia
             // settings.
             if (texts.Count == 0) return null;
             string bad;
-            HidTextProblem problem = HidTexts.Check(TextOf("HDR"), TextOf("TRM"), TextOf("IGN"), out bad);
+            HidTextProblem problem = HidTexts.Check(TextOf(HidTexts.Header), TextOf(HidTexts.Terminator), TextOf(HidTexts.Ignore), out bad);
             foreach (KeyValuePair<string, TokenField> t in texts)
                 t.Value.Bad = problem != HidTextProblem.None && t.Key == bad;
 
@@ -359,13 +358,12 @@ namespace LanviLia
             string name = bad == null ? "" : L.Setting(bad);
             switch (problem)
             {
-                // The numbers here only fill in the message text.
-                case HidTextProblem.TooLong: return L.T("hid.text.long", name, 48);
+                case HidTextProblem.TooLong: return L.T("hid.text.long", name, HidTexts.MaxChars);
                 case HidTextProblem.NotAscii: return L.T("hid.text.ascii", name);
-                case HidTextProblem.HeaderBytes: return L.T("hid.text.bytes", name, 16);
-                case HidTextProblem.TerminatorBytes: return L.T("hid.text.bytes", name, 8);
+                case HidTextProblem.HeaderBytes: return L.T("hid.text.bytes", name, HidTexts.HeaderMax);
+                case HidTextProblem.TerminatorBytes: return L.T("hid.text.bytes", name, HidTexts.TerminatorMax);
                 case HidTextProblem.HeaderInTerminator:
-                    return L.T("hid.text.hdrintrm", L.Setting("HDR"), L.Setting("TRM"));
+                    return L.T("hid.text.hdrintrm", L.Setting(HidTexts.Header), L.Setting(HidTexts.Terminator));
                 case HidTextProblem.List: return L.T("hid.text.list", name);
                 default: return null;
             }

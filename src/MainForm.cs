@@ -496,9 +496,7 @@ namespace LanviLia
                     while (end < text.Length && Tokens.At(text, end, out len) == 0) end++;
                 }
                 string part = text.Substring(i, end - i);
-                int w = TextRenderer.MeasureText(g, part, font, new Size(int.MaxValue, area.Height), 
-                    TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | 
-                    TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.NoPadding).Width;
+                int w = TextRenderer.MeasureText(g, part, font, new Size(int.MaxValue, area.Height), Flags).Width;
                 TextRenderer.DrawText(g, part, font, new Rectangle(x, area.Y, w, area.Height),
                     token > 0 ? Special : plain, Flags);
                 x += w;

@@ -46,7 +46,7 @@ namespace LanviLia.Core
             return result;
         }
 
-        /// <summary>Split a .fwu into its signed contents. Anything wrong with
+        /// <summary>Split a firmware file into its signed contents. Anything wrong with
         /// the container itself is reported here, before a channel is touched.</summary>
         public static FirmwarePackage Parse(byte[] file)
         {
@@ -85,7 +85,7 @@ namespace LanviLia.Core
         {
             byte[] hash;
             using (var sha = SHA256.Create()) hash = sha.ComputeHash(image);
-            var line = Encoding.ASCII.GetBytes("FIDRAFW1 " + product + " " + version + " "
+            var line = Encoding.ASCII.GetBytes(Magic + " " + product + " " + version + " "
                 + image.Length.ToString(CultureInfo.InvariantCulture) + " " + Hex(hash) + " "
                 + Hex(signature) + "\n");
             // This produces the same layout that Parse reads back.

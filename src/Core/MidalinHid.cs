@@ -106,8 +106,8 @@ namespace LanviLia.Core
             foreach (var c in text)
                 if (c < ' ' || c > '~') throw new ArgumentException("a command is printable ASCII", "text");
             var ascii = Encoding.ASCII.GetBytes(text);
-            // 61 is the 63-byte report minus the sequence byte and the type byte.
-            if (ascii.Length > 61) throw new ArgumentException("command too long", "text");
+            // The report less the sequence byte and the type byte.
+            if (ascii.Length > ReportLength - 2) throw new ArgumentException("command too long", "text");
             var request = new byte[ReportLength];
             request[1] = (byte)'T';
             Array.Copy(ascii, 0, request, 2, ascii.Length);
@@ -291,8 +291,8 @@ namespace LanviLia.Core
             // When the response start and the terminator are both saved, the
             // terminator is cleared first, so the new start is not checked
             // against the old terminator.
-            if (texts.Any(s => s.Key == "HDR") && texts.Any(s => s.Key == "TRM"))
-                Send(client, "TSET TRM=", "TRM");
+            if (texts.Any(s => s.Key == HidTexts.Header) && texts.Any(s => s.Key == HidTexts.Terminator))
+                Send(client, "TSET " + HidTexts.Terminator + "=", HidTexts.Terminator);
             // Text settings go before list settings.
             foreach (var s in texts) Send(client, "TSET " + s.Key + "=" + s.Value, s.Key);
             foreach (var s in all.Where(s => !s.IsText))

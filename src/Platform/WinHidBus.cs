@@ -310,9 +310,9 @@ namespace LanviLia.Platform
             public void SetFeature(byte[] payload)
             {
                 // Report ID followed by 63 bytes of payload, 64 in all.
-                var wire = new byte[64];
+                var wire = new byte[1 + HidConfigClient.ReportLength];
                 wire[0] = ReportId;
-                Array.Copy(payload, 0, wire, 1, 63);
+                Array.Copy(payload, 0, wire, 1, HidConfigClient.ReportLength);
                 if (!HidD_SetFeature(handle, wire, wire.Length))
                 {
                     throw Gone();
@@ -321,7 +321,7 @@ namespace LanviLia.Platform
 
             public byte[] GetFeature()
             {
-                var wire = new byte[64];
+                var wire = new byte[1 + HidConfigClient.ReportLength];
                 // The report ID goes in byte 0 before the call so the driver knows which feature
                 // report to fetch.
                 wire[0] = ReportId;
@@ -330,7 +330,7 @@ namespace LanviLia.Platform
                     throw Gone();
                 }
                 // Drops the report ID; callers get 63 payload bytes.
-                var report = new byte[63];
+                var report = new byte[HidConfigClient.ReportLength];
                 Array.Copy(wire, 1, report, 0, report.Length);
                 return report;
             }
