@@ -259,7 +259,7 @@ internal sealed class IpDialog : Form
 
         // The fields are overwritten only when nothing was typed during the search, or when the
         // button asked for it.
-        if (!typed | asked)
+        if (!typed || asked)
         {
             ip.Text = Ip4.Text(suggested);
             mask.Text = Ip4.Text(nic.Mask);

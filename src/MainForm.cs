@@ -98,7 +98,7 @@ namespace LanviLia
             {
                 // A null tab means none is selected, so only the welcome label stays visible.
                 foreach (Control page in pages.Controls)
-                    page.Visible = tab == null ? page == (Control)welcome : page == tab.Page;
+                    page.Visible = tab == null ? page == welcome : page == tab.Page;
                 tabs.Visible = tabs.Tabs.Count > 0;
             };
             // A closed tab's page is removed and disposed here; TabStrip only reports the close.
@@ -158,14 +158,13 @@ namespace LanviLia
                 TextRenderer.DrawText(g, "Midalin", f, new Point(x, y), Color.White,
                     TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
                 // The name's width sets where the red dot and "Manager" are drawn to its right.
-                int width = TextRenderer.MeasureText(g, "Midalin", f, Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Width;
                 using (SolidBrush red = new SolidBrush(Theme.Red))
                 {
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                     float dot = Theme.S(6);
-                    g.FillEllipse(red, x + width + Theme.S(3), y + Theme.S(13), dot, dot);
+                    g.FillEllipse(red, x + size.Width + Theme.S(3), y + Theme.S(13), dot, dot);
                 }
-                TextRenderer.DrawText(g, "Manager", Theme.Title, new Point(x + width + Theme.S(14), y),
+                TextRenderer.DrawText(g, "Manager", Theme.Title, new Point(x + size.Width + Theme.S(14), y),
                     Color.FromArgb(0xC4, 0xC9, 0xCE), TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
             }
         }
@@ -486,14 +485,14 @@ namespace LanviLia
             // measured.
             while (i < text.Length && x < area.Right)
             {
-                byte len;
-                int token = Tokens.At(text, i, out len);
+                byte decoded;
+                int token = Tokens.At(text, i, out decoded);
                 // Math.Max makes sure the loop advances by at least one character even when no
                 // token starts here.
                 int end = i + Math.Max(token, 1);
                 if (token == 0)
                 {
-                    while (end < text.Length && Tokens.At(text, end, out len) == 0) end++;
+                    while (end < text.Length && Tokens.At(text, end, out decoded) == 0) end++;
                 }
                 string part = text.Substring(i, end - i);
                 int w = TextRenderer.MeasureText(g, part, font, new Size(int.MaxValue, area.Height), Flags).Width;

@@ -318,14 +318,13 @@ namespace LanviLia
             // A null d keeps the last known device for the header text, but the mode below is
             // taken from d, so the body switches to the "gone" note.
             if (d != null) device = d;
-            var dev = device;
-            title.Text = dev.Title;
+            title.Text = device.Title;
 
             string line = "";
-            if (dev.OnNetwork) line = DeviceList.AddressLine(dev) + (string.IsNullOrEmpty(dev.Mac) ? "" : "   ·   MAC " + FormatMac(dev.Mac));
-            else if (dev.OnUsb) line = L.T("list.usb");
-            if (!string.IsNullOrEmpty(dev.Firmware)) line += (line.Length > 0 ? "   ·   " : "") + L.T("dev.firmware") + " " + dev.Firmware;
-            if (dev.OnNetwork && !string.IsNullOrEmpty(dev.State)) line += "   ·   " + L.State(dev.State);
+            if (device.OnNetwork) line = DeviceList.AddressLine(device) + (string.IsNullOrEmpty(device.Mac) ? "" : "   ·   MAC " + FormatMac(device.Mac));
+            else if (device.OnUsb) line = L.T("list.usb");
+            if (!string.IsNullOrEmpty(device.Firmware)) line += (line.Length > 0 ? "   ·   " : "") + L.T("dev.firmware") + " " + device.Firmware;
+            if (device.OnNetwork && !string.IsNullOrEmpty(device.State)) line += "   ·   " + L.State(device.State);
             facts.Text = line;
 
             string mode = ModeOf(d);
