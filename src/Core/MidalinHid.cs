@@ -106,7 +106,7 @@ namespace LanviLia.Core
             foreach (var c in text)
                 if (c < ' ' || c > '~') throw new ArgumentException("a command is printable ASCII", "text");
             var ascii = Encoding.ASCII.GetBytes(text);
-            // The report less the sequence byte and the type byte.
+            // A command fills the report after its sequence byte and type byte.
             if (ascii.Length > ReportLength - 2) throw new ArgumentException("command too long", "text");
             var request = new byte[ReportLength];
             request[1] = (byte)'T';
