@@ -160,7 +160,8 @@ namespace DeviceStandIn
                 catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException
                     || e is InvalidOperationException) { return; }
                 try { Answer(c); }
-                catch (Exception e) when (e is HttpListenerException || e is System.IO.IOException) { }
+                catch (Exception e) when (e is HttpListenerException || e is System.IO.IOException
+                    || e is ObjectDisposedException) { }
             }
         }
 
